@@ -103,7 +103,6 @@ namespace DPIKalkan
                 "/c timeout /t 2 /nobreak & start \"\" \"" + exe + "\" --tray --guncellendi");
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
-            psi.WindowStyle = ProcessWindowStyle.Hidden;
             Process.Start(psi).Dispose();
             Kapat();
         }

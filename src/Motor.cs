@@ -82,8 +82,9 @@ namespace DPIKalkan
             psi.RedirectStandardError = true;
             psi.WorkingDirectory = Path.GetDirectoryName(exe);
             Process p = new Process { StartInfo = psi, EnableRaisingEvents = true };
-            p.OutputDataReceived += (s, e) => { if (e.Data != null) Gunluk.Yaz("goodbyedpi: " + e.Data); };
-            p.ErrorDataReceived += (s, e) => { if (e.Data != null) Gunluk.Yaz("goodbyedpi: " + e.Data); };
+            DataReceivedEventHandler yaz = (s, e) => { if (e.Data != null) Gunluk.Yaz("goodbyedpi: " + e.Data); };
+            p.OutputDataReceived += yaz;
+            p.ErrorDataReceived += yaz;
             p.Exited += (s, e) => KendiligindenBitti(p);
             // The lock is held until the start is reported, so an early exit is reported after it.
             lock (_kilit)
