@@ -196,10 +196,11 @@ namespace DPIKalkan {
         return true;
       }
       // On refusal, protection is switched off and saved, so later Uygula calls do not ask again
-      // until the user turns it back on.
+      // until the user turns it back on. An engine still running with the old settings is stopped.
       _hata = "Başka bir DPI aracı çalıştığı için başlatılmadı";
       _a.Etkin = false;
       _a.Kaydet();
+      _motor.Durdur();
       return false;
     }
 
@@ -711,7 +712,7 @@ namespace DPIKalkan {
           return "Discord yanıt verdi ama beklenmedik içerik. DNS yönlendirmeyi açmayı dene.";
         }
       } catch (WebException ex) when (ex.Response is HttpWebResponse hy) {
-        return "✓ Discord'a ulaşıldı (HTTP " + (int)hy.StatusCode + ")";
+        using (hy) return "✓ Discord'a ulaşıldı (HTTP " + (int)hy.StatusCode + ")";
       } catch (Exception ex) {
         return "✗ Discord'a ulaşılamadı (" + ex.Message.TrimEnd('.') + "). Başka bir yöntem seçip tekrar dene.";
       }

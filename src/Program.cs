@@ -88,6 +88,7 @@ namespace DPIKalkan
                         DigerKopyalariKapat();
                         return 0;
                     case "--ico-uret":
+                        if (args.Length < 2) { Console.Error.WriteLine("Kullanım: DPIKalkan --ico-uret DOSYA"); return 1; }
                         Ikonlar.IcoKaydet(args[1]);
                         return 0;
                 }
