@@ -482,20 +482,20 @@ namespace DPIKalkan {
 
     private void PencereKur() {
       // The window is parsed at runtime from an embedded XAML resource, so there is no
-      // code-behind. Every control is fetched by name through bg.
+      // code-behind. Every control is fetched by name through Bul.
       using (Stream kaynak = Assembly.GetExecutingAssembly().GetManifestResourceStream("DPIKalkan.AnaPencere.xaml")) {
         _p = (Window)XamlReader.Load(kaynak);
       }
-      _btnGuc = bg<Button>("BtnGuc"); _btnAyarlar = bg<Button>("BtnAyarlar");
-      _txtDurum = bg<TextBlock>("TxtDurum"); _txtAlt = bg<TextBlock>("TxtAlt"); _txtVpn = bg<TextBlock>("TxtVpn");
-      _txtYontem = bg<TextBlock>("TxtYontem"); _txtBilgi = bg<TextBlock>("TxtBilgi");
-      _rbDiscord = bg<RadioButton>("RbDiscord"); _rbHerSey = bg<RadioButton>("RbHerSey");
-      _chkBaslangic = bg<CheckBox>("ChkBaslangic"); _chkVpn = bg<CheckBox>("ChkVpn");
-      _chkDns = bg<CheckBox>("ChkDns"); _chkGuncelle = bg<CheckBox>("ChkGuncelle");
-      _sayfaAna = bg<FrameworkElement>("SayfaAna"); _sayfaAyar = bg<FrameworkElement>("SayfaAyar");
-      _arkaRenk = bg<GradientStop>("ArkaRenk"); _halka1 = bg<GradientStop>("HalkaRenk1"); _halka2 = bg<GradientStop>("HalkaRenk2");
-      _modGosterge = bg<FrameworkElement>("ModGosterge"); _nabiz = bg<FrameworkElement>("Nabiz");
-      _nabizRenk = bg<SolidColorBrush>("NabizRenk"); _kok = bg<FrameworkElement>("Kok");
+      _btnGuc = Bul<Button>("BtnGuc"); _btnAyarlar = Bul<Button>("BtnAyarlar");
+      _txtDurum = Bul<TextBlock>("TxtDurum"); _txtAlt = Bul<TextBlock>("TxtAlt"); _txtVpn = Bul<TextBlock>("TxtVpn");
+      _txtYontem = Bul<TextBlock>("TxtYontem"); _txtBilgi = Bul<TextBlock>("TxtBilgi");
+      _rbDiscord = Bul<RadioButton>("RbDiscord"); _rbHerSey = Bul<RadioButton>("RbHerSey");
+      _chkBaslangic = Bul<CheckBox>("ChkBaslangic"); _chkVpn = Bul<CheckBox>("ChkVpn");
+      _chkDns = Bul<CheckBox>("ChkDns"); _chkGuncelle = Bul<CheckBox>("ChkGuncelle");
+      _sayfaAna = Bul<FrameworkElement>("SayfaAna"); _sayfaAyar = Bul<FrameworkElement>("SayfaAyar");
+      _arkaRenk = Bul<GradientStop>("ArkaRenk"); _halka1 = Bul<GradientStop>("HalkaRenk1"); _halka2 = Bul<GradientStop>("HalkaRenk2");
+      _modGosterge = Bul<FrameworkElement>("ModGosterge"); _nabiz = Bul<FrameworkElement>("Nabiz");
+      _nabizRenk = Bul<SolidColorBrush>("NabizRenk"); _kok = Bul<FrameworkElement>("Kok");
 
       // Gives the root a TranslateTransform for the opening slide. The pages and the mode
       // indicator must already carry their own transforms in the XAML, since the code casts to
@@ -507,10 +507,10 @@ namespace DPIKalkan {
       // Showing or hiding the window re-evaluates the pulse using the last computed state.
       _p.IsVisibleChanged += (s, e) => NabizAyarla(_durum);
 
-      bg<TextBlock>("TxtSurum").Text = "Sürüm 1.0.6 · GoodbyeDPI 0.2.3rc3";
+      Bul<TextBlock>("TxtSurum").Text = "Sürüm 1.0.6 · GoodbyeDPI 0.2.3rc3";
 
       // Logo
-      Image logo = bg<Image>("Logo");
+      Image logo = Bul<Image>("Logo");
       // Bitmaps are drawn and disposed here; Imaj frees the GDI handle it creates.
       using (System.Drawing.Bitmap b = Ikonlar.Ciz(64, Durum.Aktif))
         logo.Source = Imaj(b);
@@ -519,12 +519,12 @@ namespace DPIKalkan {
         _p.Icon = Imaj(b);
 
       // Pencereyi sürükle
-      bg<FrameworkElement>("BaslikCubugu").MouseLeftButtonDown += (s, e) => {
+      Bul<FrameworkElement>("BaslikCubugu").MouseLeftButtonDown += (s, e) => {
         // Only a single press starts a drag.
         if (e.ClickCount == 1) _p.DragMove();
       };
-      bg<Button>("BtnKapat").Click += (s, e) => PencereyiGizle();
-      bg<Button>("BtnKucult").Click += (s, e) => _p.WindowState = WindowState.Minimized;
+      Bul<Button>("BtnKapat").Click += (s, e) => PencereyiGizle();
+      Bul<Button>("BtnKucult").Click += (s, e) => _p.WindowState = WindowState.Minimized;
 
       // Ayar sayfasını aç/kapat
       _btnAyarlar.Click += (s, e) => SayfaDegistir(_sayfaAyar.Visibility != Visibility.Visible);
@@ -547,7 +547,7 @@ namespace DPIKalkan {
       };
 
       // Yöntem seçenekleri
-      var panel = bg<Panel>("YontemPanel");
+      var panel = Bul<Panel>("YontemPanel");
       // Adds one radio button per method. idx copies k because a lambda in a for loop captures the
       // single shared k, which would equal the array length by the time a button is clicked.
       for (int k = 0; k < Motor.Yontemler.Length; k++) {
@@ -563,19 +563,19 @@ namespace DPIKalkan {
 
       // The test runs on the thread pool so the window stays responsive; the button is disabled
       // until the message returns.
-      bg<Button>("BtnTest").Click += async (s, e) => {
+      Bul<Button>("BtnTest").Click += async (s, e) => {
         var b = (Button)s; b.IsEnabled = false;
         _txtBilgi.Text = "Discord'a bağlanılıyor…";
         _txtBilgi.Text = await Task.Run(BaglantiTesti);
         b.IsEnabled = true;
       };
-      bg<Button>("BtnGuncelle").Click += async (s, e) => {
+      Bul<Button>("BtnGuncelle").Click += async (s, e) => {
         var b = (Button)s; b.IsEnabled = false;
         _txtBilgi.Text = "Denetleniyor…";
         _txtBilgi.Text = await _gun.DenetleVeKur(true);
         b.IsEnabled = true;
       };
-      bg<Hyperlink>("LnkGunluk").Click += (s, e) => {
+      Bul<Hyperlink>("LnkGunluk").Click += (s, e) => {
         // Opens the log in Notepad, and only when the file exists.
         string yol = Path.Combine(Uygulama.VeriKlasoru, "gunluk.txt");
         if (File.Exists(yol)) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("notepad.exe", "\"" + yol + "\"") { UseShellExecute = true });
@@ -592,7 +592,7 @@ namespace DPIKalkan {
     /// Finds a named element in the loaded window. A wrong name returns null, and a wrong type
     /// throws InvalidCastException.
     /// </summary>
-    private T bg<T>(string ad) where T : class => (T)_p.FindName(ad);
+    private T Bul<T>(string ad) where T : class => (T)_p.FindName(ad);
 
     /// <summary>
     /// GetHbitmap creates a GDI bitmap that must be deleted. CreateBitmapSourceFromHBitmap copies
