@@ -304,14 +304,14 @@ namespace DPIKalkan {
     /// </summary>
     private void ModKaydir(bool animasyon) {
       if (_modGosterge == null) return;
-      var doz = (TranslateTransform)_modGosterge.RenderTransform;
+      var donusum = (TranslateTransform)_modGosterge.RenderTransform;
       double hedef = _a.Mod == Mod.HerSey ? _modGosterge.ActualWidth : 0;
       if (animasyon)
-        doz.BeginAnimation(TranslateTransform.XProperty,
+        donusum.BeginAnimation(TranslateTransform.XProperty,
           new DoubleAnimation(hedef, TimeSpan.FromMilliseconds(320)) { EasingFunction = Yumusak });
       else {
-        doz.BeginAnimation(TranslateTransform.XProperty, null);
-        doz.X = hedef;
+        donusum.BeginAnimation(TranslateTransform.XProperty, null);
+        donusum.X = hedef;
       }
     }
 
