@@ -113,7 +113,7 @@ namespace DPIKalkan {
       _vpn.Denetle();
       Uygula();
       if (pencereAc) PencereyiGoster();
-      if (guncellendi) _tepsi.ShowBalloonTip(4000, "DPI Kalkan", "Güncellendi: sürüm 1.0.6", WForms.ToolTipIcon.Info);
+      if (guncellendi) _tepsi.ShowBalloonTip(4000, "DPI Kalkan", "Güncellendi: sürüm " + Surum.Metin, WForms.ToolTipIcon.Info);
     }
 
     /// <summary>
@@ -507,7 +507,7 @@ namespace DPIKalkan {
       // Showing or hiding the window re-evaluates the pulse using the last computed state.
       _p.IsVisibleChanged += (s, e) => NabizAyarla(_durum);
 
-      Bul<TextBlock>("TxtSurum").Text = "Sürüm 1.0.6 · GoodbyeDPI 0.2.3rc3";
+      Bul<TextBlock>("TxtSurum").Text = "Sürüm " + Surum.Metin + " · GoodbyeDPI 0.2.3rc3";
 
       // Logo
       Image logo = Bul<Image>("Logo");
@@ -704,7 +704,7 @@ namespace DPIKalkan {
         var sayac = Stopwatch.StartNew();
         var istek = (HttpWebRequest)WebRequest.Create("https://discord.com/api/v9/gateway");
         istek.Timeout = 8000;
-        istek.UserAgent = "DPIKalkan/1.0.6";
+        istek.UserAgent = "DPIKalkan/" + Surum.Metin;
         using (var yanit = (HttpWebResponse)istek.GetResponse())
         using (var okuyucu = new StreamReader(yanit.GetResponseStream())) {
           if (okuyucu.ReadToEnd().Contains("gateway"))

@@ -1,5 +1,6 @@
 /*
- * Holds the version text that Main writes into the log at startup.
+ * Holds the version text that Main writes into the log at startup, that the window and the
+ * update balloon show, and that web requests send in their user agent.
  */
 namespace DPIKalkan
 {
