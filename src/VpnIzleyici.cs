@@ -131,10 +131,8 @@ namespace DPIKalkan
             // 2) Rota VPN göstermese de bilinen bir tünel istemcisi çalışıyorsa
             // yine de kabul.
             string surec = null;
-            Process[] hepsi = Process.GetProcesses();
-            for (int i = 0; i < hepsi.Length; i++)
+            foreach (Process p in Process.GetProcesses())
             {
-                Process p = hepsi[i];
                 // Names are compared without regard to case against ProcessName, which has no .exe
                 // suffix. Every Process is disposed, including those after the first match.
                 if (surec == null
